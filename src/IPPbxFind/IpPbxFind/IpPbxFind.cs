@@ -36,7 +36,7 @@ namespace IpPbxFind
         {
             get
             {
-                return (IEnumerator)servers.GetEnumerator();
+                return servers.GetEnumerator();
             }
         }
 
