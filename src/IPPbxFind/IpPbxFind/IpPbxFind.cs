@@ -170,11 +170,11 @@ namespace IpPbxFind
 
             Trace.WriteLine("Broadcast message");
 
-            IPEndPoint sender = new IPEndPoint(IPAddress.Broadcast, 5060);
+            IPEndPoint target = new IPEndPoint(IPAddress.Broadcast, 5060);
             string message = string.Format(CultureInfo.InvariantCulture, msg, myIP, port);
             byte[] buffer = Encoding.ASCII.GetBytes(message);
 
-            this.listener.SendTo(buffer, sender);
+            this.listener.SendTo(buffer, target);
             Thread.Sleep(2000);
             lock (this)
             {
