@@ -87,9 +87,9 @@ namespace IpPbxFind
                 {
                     bytesRead = this.listener.EndReceiveFrom(ar, ref this.endpoint);
                 }
-                catch (SocketException firstException)
+                catch (SocketException ex)
                 {
-                    Trace.WriteLine(firstException.ToString());
+                    Trace.WriteLine(ex.ToString());
                 }
 
                 if (bytesRead > 0)
